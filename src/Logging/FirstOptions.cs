@@ -1,0 +1,13 @@
+namespace Logging
+{
+    /// <summary>
+    /// Implicit values 0 to 3 follow declaration order.
+    /// </summary>
+    internal enum FirstOptions
+    {
+        Primary,
+        Secondary,
+        Tertiary,
+        Quaternary
+    }
+}
