@@ -5,9 +5,9 @@ namespace Logging
     /// </summary>
     internal enum FirstOptions
     {
-        Primary,
-        Secondary,
-        Tertiary,
+        Information,
+        Warning,
+        Error,
         Quaternary
     }
 }

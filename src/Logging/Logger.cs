@@ -186,8 +186,8 @@ namespace Logging
                 pathLog = path;
                 saveType = savetype;
                 _logItems = new Queue<LogEntry>();
-                //启动文件保存线程
-                Thread th = new Thread(RunSaveFile);
+                //启动文件保存线程（后台线程，不阻止进程退出）
+                Thread th = new Thread(RunSaveFile) { IsBackground = true };
                 th.Start();
             }
 
@@ -470,7 +470,8 @@ namespace Logging
         public void Dispose()
         {
             // Only clears isAlive; the save thread drains what remains and then keeps looping
-            // because hasDisposed is never set here.
+            // because hasDisposed is never set here. It is a background thread, so it does not
+            // keep the process alive.
             isAlive = false;
         }
         private void OptimizeFileSave()

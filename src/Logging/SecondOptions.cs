@@ -5,9 +5,9 @@ namespace Logging
     /// </summary>
     internal enum SecondOptions
     {
-        Alpha,
-        Beta,
-        Gamma,
-        Delta
+        PerDay,
+        PerWeek,
+        PerMonth,
+        PerYear
     }
 }

@@ -435,7 +435,7 @@ namespace Galvolor.Scada.App.Base
                 {
                     throw new Exception(StringTable.GetString199());
                 }
-                if (equip.EquipType == EquipType.Ads || equip.EquipType == EquipType.OpcUa 
+                if (equip.EquipType == EquipType.BeckhoffPLC || equip.EquipType == EquipType.OpcUa 
                     || equip.EquipType == EquipType.ModbusTcp || equip.EquipType == EquipType.FinsTcp)
                 {
                     if (string.IsNullOrEmpty(equip.IP))
@@ -443,7 +443,7 @@ namespace Galvolor.Scada.App.Base
                         throw new Exception(StringTable.GetString101() + equip.Name + StringTable.GetString200());
                     }
                 }
-                if (equip.EquipType == EquipType.Ads || equip.EquipType == EquipType.OpcUa 
+                if (equip.EquipType == EquipType.BeckhoffPLC || equip.EquipType == EquipType.OpcUa 
                     || equip.EquipType == EquipType.ModbusTcp || equip.EquipType == EquipType.FinsTcp)
                 {
                     if (equip.Port <= 0)
@@ -523,7 +523,7 @@ namespace Galvolor.Scada.App.Base
                 {
                     throw new Exception(StringTable.GetString199());
                 }
-                if (equip.EquipType == EquipType.Ads || equip.EquipType == EquipType.OpcUa 
+                if (equip.EquipType == EquipType.BeckhoffPLC || equip.EquipType == EquipType.OpcUa 
                     || equip.EquipType == EquipType.ModbusTcp || equip.EquipType == EquipType.FinsTcp)
                 {
                     if (string.IsNullOrEmpty(equip.IP))
@@ -531,7 +531,7 @@ namespace Galvolor.Scada.App.Base
                         throw new Exception(StringTable.GetString101() + equip.Name + StringTable.GetString200());
                     }
                 }
-                if (equip.EquipType == EquipType.Ads || equip.EquipType == EquipType.OpcUa
+                if (equip.EquipType == EquipType.BeckhoffPLC || equip.EquipType == EquipType.OpcUa
                     || equip.EquipType == EquipType.ModbusTcp || equip.EquipType == EquipType.FinsTcp)
                 {
                     if (equip.Port <= 0)
@@ -796,7 +796,7 @@ namespace Galvolor.Scada.App.Base
                     {
                         equip.CommunicationClient = new ModbusCommunicationClient(equip.SerialPort, equip.SlaveId, equip.BaudRate,equip.StopBits,equip.Parity, equip.HighLowBit);
                     }
-                    else if (equip.EquipType == EquipType.Ads)
+                    else if (equip.EquipType == EquipType.BeckhoffPLC)
                     {
                         equip.CommunicationClient = new BeckhoffCommunicationClient(equip.IP, equip.Port);
                     }
@@ -860,7 +860,7 @@ namespace Galvolor.Scada.App.Base
                 {
                     equipment.CommunicationClient = new ModbusCommunicationClient(equipment.SerialPort, equipment.SlaveId, equipment.BaudRate,equipment.StopBits,equipment.Parity, equipment.HighLowBit);
                 }
-                else if (equipment.EquipType == EquipType.Ads)
+                else if (equipment.EquipType == EquipType.BeckhoffPLC)
                 {
                     equipment.CommunicationClient = new BeckhoffCommunicationClient(equipment.IP, equipment.Port);
                 }
@@ -887,10 +887,10 @@ namespace Galvolor.Scada.App.Base
                 {
                     equipment.CommunicationClient.Connect();
                     //OPC和ADS变量订阅即可
-                    if (equipment.EquipType == EquipType.Ads || equipment.EquipType == EquipType.OpcUa)
+                    if (equipment.EquipType == EquipType.BeckhoffPLC || equipment.EquipType == EquipType.OpcUa)
                     {
                         //订阅
-                        equipment.CommunicationClient.ReceiveNotifications(equipment.Nodes.ToList() as IList<Node>);
+                        equipment.CommunicationClient.ReceiveNotifications(equipment.Nodes.ToList());
 
                     }
                 }
@@ -1004,7 +1004,7 @@ namespace Galvolor.Scada.App.Base
                                 {
                                     equipment.CommunicationClient = new ModbusCommunicationClient(equipment.SerialPort, equipment.SlaveId, equipment.BaudRate,equipment.StopBits,equipment.Parity, equipment.HighLowBit);
                                 }
-                                else if (equipment.EquipType == EquipType.Ads)
+                                else if (equipment.EquipType == EquipType.BeckhoffPLC)
                                 {
                                     equipment.CommunicationClient = new BeckhoffCommunicationClient(equipment.IP, equipment.Port);
                                 }

@@ -1,4 +1,3 @@
-using Galvolor.Scada.App.Base.Base;
 using Galvolor.Scada.App.Common;
 using Microsoft.Extensions.Logging;
 using System;
@@ -458,7 +457,7 @@ namespace Galvolor.Scada.App.Base
                 case EquipType.ModbusRTU:
                     CommunicationClient = new ModbusCommunicationClient(SerialPort, SlaveId, BaudRate, StopBits, Parity, HighLowBit);
                     break;
-                case EquipType.TwinCAT:
+                case EquipType.BeckhoffPLC:
                     CommunicationClient = new BeckhoffCommunicationClient(IP, Port);
                     break;
                 case EquipType.OpcUa:

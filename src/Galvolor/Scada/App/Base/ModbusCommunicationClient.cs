@@ -1,6 +1,5 @@
 using EasyModbus;
 using Galvolor.Scada.App.Base;
-using Galvolor.Scada.App.Datas.Models;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -170,7 +170,7 @@ namespace Galvolor.Scada.App.ViewModel
 
                 var app = Base.Application.Instance();
                 var xmls = new System.Xml.Serialization.XmlSerializer(typeof(System.Collections.Generic.List<Equipment>));
-                using (System.IO.FileStream sw = new System.IO.FileStream("Equipment.xml", System.IO.FileMode.Create))
+                using (System.IO.FileStream sw = new System.IO.FileStream(Common.Constant.config, System.IO.FileMode.Create))
                 {
                     xmls.Serialize(sw, app.GetEquipmentList());
                 }
