@@ -808,6 +808,14 @@ namespace Galvolor.Scada.App.Base
                     {
                         equip.CommunicationClient = new FinsTcpCommunicationClient(equip.IP, equip.Port);
                     }
+                    else if (equip.EquipType == EquipType.IniFile)
+                    {
+                        equip.CommunicationClient = new IniFileCommunicationClient(equip.IniFilePath, equip.Section);
+                    }
+                    else if (equip.EquipType == EquipType.SharedMemory)
+                    {
+                        equip.CommunicationClient = new SharedMemoryCommunicationClient(equip.MemoryName, equip.Capacity);
+                    }
                 }
                 try
                 {
@@ -871,6 +879,14 @@ namespace Galvolor.Scada.App.Base
                 else if (equipment.EquipType == EquipType.FinsTcp)
                 {
                     equipment.CommunicationClient = new FinsTcpCommunicationClient(equipment.IP, equipment.Port);
+                }
+                else if (equipment.EquipType == EquipType.IniFile)
+                {
+                    equipment.CommunicationClient = new IniFileCommunicationClient(equipment.IniFilePath, equipment.Section);
+                }
+                else if (equipment.EquipType == EquipType.SharedMemory)
+                {
+                    equipment.CommunicationClient = new SharedMemoryCommunicationClient(equipment.MemoryName, equipment.Capacity);
                 }
                 //绑定数据改变事件
                 if (equipment.Nodes != null)
@@ -1015,6 +1031,14 @@ namespace Galvolor.Scada.App.Base
                                 else if (equipment.EquipType == EquipType.FinsTcp)
                                 {
                                     equipment.CommunicationClient = new FinsTcpCommunicationClient(equipment.IP, equipment.Port);
+                                }
+                                else if (equipment.EquipType == EquipType.IniFile)
+                                {
+                                    equipment.CommunicationClient = new IniFileCommunicationClient(equipment.IniFilePath, equipment.Section);
+                                }
+                                else if (equipment.EquipType == EquipType.SharedMemory)
+                                {
+                                    equipment.CommunicationClient = new SharedMemoryCommunicationClient(equipment.MemoryName, equipment.Capacity);
                                 }
                                 //重连
                                 equipment.CommunicationClient.Connect();

@@ -34,6 +34,16 @@ namespace Galvolor.Scada.App.Base
         /// <summary>
         /// 欧姆可PLC
         /// </summary>
-        FinsTcp = 5
+        FinsTcp = 5,
+
+        /// <summary>
+        /// INI文件
+        /// </summary>
+        IniFile = 6,
+
+        /// <summary>
+        /// 共享内存
+        /// </summary>
+        SharedMemory = 7
     }
 }

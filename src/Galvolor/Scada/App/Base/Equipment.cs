@@ -241,7 +241,7 @@ namespace Galvolor.Scada.App.Base
         /// <summary>
         /// 共享内存块大小
         /// </summary>
-        [XmlIgnore]
+        [XmlAttribute("Capacity")]
         public int Capacity
         {
             get
@@ -468,6 +468,12 @@ namespace Galvolor.Scada.App.Base
                     break;
                 case EquipType.ModbusUDP:
                     CommunicationClient = new ModbusCommunicationClient(IP, Port, SlaveId, HighLowBit, true);
+                    break;
+                case EquipType.IniFile:
+                    CommunicationClient = new IniFileCommunicationClient(IniFilePath, Section);
+                    break;
+                case EquipType.SharedMemory:
+                    CommunicationClient = new SharedMemoryCommunicationClient(MemoryName, Capacity);
                     break;
                 default:
                     break;

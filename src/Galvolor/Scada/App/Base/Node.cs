@@ -264,6 +264,12 @@ namespace Galvolor.Scada.App.Base
                     // The value is stored even when the event was suppressed, so the next reading
                     // is compared against it.
                     SetProperty(ref this.value, value);//设置被赋予的数据,下一次比较使用
+                    // The data job and NodePropertyChanged follow the same rule, once the value is
+                    // stored, so the copy they receive holds it.
+                    if (!FirstNotTriggerEvent && value != null)
+                    {
+                        OnNodePropertyChanged(Name);
+                    }
                     return;
                 }
                 // Once a value is held, assigning null goes through these comparisons and is
@@ -279,6 +285,7 @@ namespace Galvolor.Scada.App.Base
                         // Name-keyed event below.
                         SetProperty(ref this.value, value);
                         OnPropertyChanged(Name);
+                        OnNodePropertyChanged(Name);
                         SaveValue(value);
 
                     }
@@ -292,6 +299,7 @@ namespace Galvolor.Scada.App.Base
                     {
                         SetProperty(ref this.value, value);
                         OnPropertyChanged(Name);
+                        OnNodePropertyChanged(Name);
                         SaveValue(value);
                     }
                    
