@@ -86,6 +86,19 @@ namespace Galvolor.Scada.App.Tests
             return value is Array array ? string.Join(",", array.Cast<object>()) : value + " (" + value?.GetType().Name + ")";
         }
 
+        /// <summary>
+        /// Starts the engine the way the program does: the configuration is loaded and the devices
+        /// connected (NodeManageViewModel), then collection starts (App). Stop it with Dispose.
+        /// </summary>
+        public static Application StartEngine(params Equipment[] equipments)
+        {
+            var app = Application.Instance();
+            app.LoadConfig(ConfigTests.WriteConfig(equipments));
+            app.Connect();
+            app.Collect();
+            return app;
+        }
+
         public static bool WaitUntil(Func<bool> condition, int milliseconds = 8000)
         {
             var watch = Stopwatch.StartNew();
@@ -128,7 +141,7 @@ namespace Galvolor.Scada.App.Tests
             });
             if (process.StandardOutput.ReadLine() == null)
             {
-                Assert.True(false, script + " did not start: " + process.StandardError.ReadToEnd());
+                Assert.Fail(script + " did not start: " + process.StandardError.ReadToEnd());
             }
             return process;
         }
