@@ -38,7 +38,8 @@ namespace Galvolor.Scada.App.Tests
             tcp.Nodes.Add(new Node { Name = "Speed", StringIdentifier = "s1", DataType = DataType.Float });
             tcp.Nodes.Add(new Node { Name = "Counts", NodeIdentifierType = NodeIdentifierType.Numeric, NumericIdentifier = 4, IsArrary = true, ArraryLength = 3 });
             var rtu = new Equipment { Name = "Rtu", EquipType = EquipType.ModbusRTU, SerialPort = "/dev/ttyS0", Parity = System.IO.Ports.Parity.None };
-            return new[] { tcp, rtu };
+            var memory = new Equipment { Name = "Mem", EquipType = EquipType.SharedMemory, MemoryName = "plc", Capacity = 1024 };
+            return new[] { tcp, rtu, memory };
         }
 
         [Fact]
@@ -46,12 +47,13 @@ namespace Galvolor.Scada.App.Tests
         {
             var app = Application.Instance();
             app.LoadConfig(WriteConfig(ValidConfig()));
-            Assert.Equal(new[] { "Tcp", "Rtu" }, app.EquipList.Select(e => e.Name));
+            Assert.Equal(new[] { "Tcp", "Rtu", "Mem" }, app.EquipList.Select(e => e.Name));
             Node counts = app.GetNode("Tcp", "Counts");
             Assert.True(counts.IsArrary);
             Assert.Equal(3, counts.ArraryLength);
             Assert.Equal(100, app.GetEquipment("Tcp").RefreshInterval);
             Assert.Equal(System.IO.Ports.Parity.None, app.GetEquipment("Rtu").Parity);
+            Assert.Equal(1024, app.GetEquipment("Mem").Capacity);
         }
 
         public static IEnumerable<object[]> BrokenRules()

@@ -47,7 +47,7 @@ namespace Galvolor.Scada.App.Tests
             new object[] { DataType.Float, 1.5f, new[] { -2.25f, 3e10f } },
             new object[] { DataType.Int64, -1234567890123L, new[] { 5L, long.MinValue } },
             new object[] { DataType.UInt64, 18000000000000000000UL, new ulong[] { 5, ulong.MaxValue } },
-            new object[] { DataType.Double, Math.PI, new[] { -1e300, 0.5 } },
+            new object[] { DataType.Double, -123.456, new[] { -1e300, 0.5 } },
             new object[] { DataType.String, "abcde", new[] { "ab", "cdefg" } },
         };
 

@@ -275,14 +275,6 @@ namespace Galvolor.Scada.App.Base
                                     // characters, counted in characters rather than encoded bytes.
                                     itemValue = itemValue.PadRight(node.StringLength, '\0');
                                     itemValue = itemValue.Length > node.StringLength ? itemValue.Substring(0, node.StringLength) : itemValue;
-                                    // With an odd StringLength a '0' character is appended, so
-                                    // each item takes StringLength+1 characters. The later bytes
-                                    // therefore drift one position per item from where ReadValue
-                                    // expects the slots.
-                                    if (node.StringLength % 2 > 0)
-                                    {
-                                        itemValue += "0";
-                                    }
                                     stringValue += itemValue;
                                 }
                             }
