@@ -80,9 +80,8 @@ namespace Galvolor.Scada.App.Base
                 {
                     throw new Exception("写数组时,写入值需要为数组类型");
                 }
-                // Reads Count by reflection; a CLR array exposes Count only through ICollection,
-                // so the lookup may throw instead of returning a count.
-                var count = type.InvokeMember("Count", System.Reflection.BindingFlags.GetProperty, null, value, null);
+                // Reads the array's Length by reflection.
+                var count = type.InvokeMember("Length", System.Reflection.BindingFlags.GetProperty, null, value, null);
                 if (!(count is int) || (int)count != node.ArraryLength)
                 {
                     throw new Exception("写入值的数组长度需要与节点设置的一致");
