@@ -53,9 +53,10 @@ namespace Galvolor.Scada.App.Tests
 
         /// <summary>
         /// Writes each sample through the client on its own node (made by makeNode for the DataType,
-        /// the array flag and the sample's index) and reads it back through a fresh node.
+        /// the array flag and the sample's index) and reads it back through a fresh node, expecting
+        /// the value itself or what readAs makes of it.
         /// </summary>
-        public static void RoundTripSamples(ICommunicationClient client, Func<DataType, bool, int, Node> makeNode)
+        public static void RoundTripSamples(ICommunicationClient client, Func<DataType, bool, int, Node> makeNode, Func<object, object> readAs = null)
         {
             for (int i = 0; i < Samples.Length; i++)
             {
@@ -75,7 +76,8 @@ namespace Galvolor.Scada.App.Tests
                     client.Write<object>(Make(), value);
                     Node read = Make();
                     client.ReadValue(read);
-                    Assert.True(Equals(value, read.Value) || System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(value, read.Value),
+                    object expected = readAs == null ? value : readAs(value);
+                    Assert.True(Equals(expected, read.Value) || System.Collections.StructuralComparisons.StructuralEqualityComparer.Equals(expected, read.Value),
                         type + (isArray ? "[]" : "") + " read back " + Format(read.Value));
                 }
             }

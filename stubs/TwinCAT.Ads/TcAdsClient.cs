@@ -87,6 +87,10 @@ namespace TwinCAT.Ads
 
         public object ReadAny(int variableHandle, Type type, int[] args)
         {
+            if (type == null)
+            {
+                throw new ArgumentNullException(nameof(type));
+            }
             return Convert(Current.Read(variableHandle), type, args);
         }
 
@@ -110,6 +114,10 @@ namespace TwinCAT.Ads
 
         public int AddDeviceNotificationEx(string variableName, AdsTransMode transMode, int cycleTime, int maxDelay, object userData, Type type)
         {
+            if (type == null)
+            {
+                throw new ArgumentNullException(nameof(type));
+            }
             return Current.AddNotification(this, variableName, userData, type);
         }
 
@@ -151,10 +159,6 @@ namespace TwinCAT.Ads
         /// </summary>
         private static object Convert(object value, Type type, int[] args)
         {
-            if (type == null)
-            {
-                return value;
-            }
             if (type.IsArray)
             {
                 var elementType = type.GetElementType();

@@ -77,9 +77,9 @@ namespace Galvolor.Scada.App.Base
                 }
                 else
                 {
-                    // SByte is read as Int16, the same substitution the array branch below uses.
-                    // Other DataType names must match a System type name, or GetType returns null.
-                    string type = node.DataType.ToString() == "SByte" ? "Int16" : node.DataType.ToString();
+                    // SByte is read as Int16, the same substitution the array branch below uses,
+                    // and Float by its System type name, Single.
+                    string type = node.DataType.ToString() == "SByte" ? "Int16" : node.DataType == DataType.Float ? "Single" : node.DataType.ToString();
                     var targetType = System.Type.GetType("System." + type);
                     node.Value = _tcAds.ReadAny(hVar, targetType);
                 }
@@ -97,7 +97,7 @@ namespace Galvolor.Scada.App.Base
                 {
                     string type = node.DataType.ToString();
                     //SByte类型直接传入不行，调用的时候把Int16作为数组传进去，倍福会转成正Int16的数组
-                    type = type == "SByte" ? "Int16" : type;
+                    type = type == "SByte" ? "Int16" : type == "Float" ? "Single" : type;
                     var targetType = System.Type.GetType("System." + type).MakeArrayType();
                     node.Value = _tcAds.ReadAny(hVar, targetType, new int[] { node.ArraryLength });
                 }
@@ -123,7 +123,7 @@ namespace Galvolor.Scada.App.Base
                         // A subscription is registered only for nodes set to Subscribe, with
                         // OnChange mode and a 200 ms cycle. The node name is the user data and the
                         // key in notificationHandles, so a duplicate name makes Add throw.
-                        int notificationHandle = _tcAds.AddDeviceNotificationEx(varible, AdsTransMode.OnChange, 200, 0, node.Name, Type.GetType("System." + node.DataType.ToString()));
+                        int notificationHandle = _tcAds.AddDeviceNotificationEx(varible, AdsTransMode.OnChange, 200, 0, node.Name, Type.GetType("System." + (node.DataType == DataType.Float ? "Single" : node.DataType.ToString())));
                         notificationHandles.Add(node.Name, notificationHandle);
                     }
                 }
