@@ -5,6 +5,8 @@ using System.Net;
 using System.Net.Http;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Web.Http.Controllers;
+using System.Web.Http.Dispatcher;
 
 namespace System.Web.Http.SelfHost
 {
@@ -13,6 +15,22 @@ namespace System.Web.Http.SelfHost
         public HttpSelfHostConfiguration(string baseAddress)
         {
             BaseAddress = new Uri(baseAddress, UriKind.Absolute);
+            // Under Mono the loaded assemblies' WPF types cannot be loaded; controller discovery
+            // passes over a type that fails to load instead of failing as a whole.
+            Services.Replace(typeof(IHttpControllerTypeResolver), new DefaultHttpControllerTypeResolver(IsControllerType));
+        }
+
+        private static bool IsControllerType(Type type)
+        {
+            try
+            {
+                return type != null && type.IsClass && type.IsVisible && !type.IsAbstract
+                    && typeof(IHttpController).IsAssignableFrom(type) && type.Name.EndsWith("Controller", StringComparison.OrdinalIgnoreCase);
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
         }
 
         public Uri BaseAddress { get; }
@@ -30,6 +48,7 @@ namespace System.Web.Http.SelfHost
 
         public Task OpenAsync()
         {
+            Configuration.EnsureInitialized();
             listener.Start();
             Task.Run(Listen);
             return Task.FromResult(0);

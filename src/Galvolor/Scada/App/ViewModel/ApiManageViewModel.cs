@@ -1,4 +1,7 @@
+using Galvolor.Scada.App.Common;
 using System;
+using System.Web.Http;
+using System.Web.Http.SelfHost;
 
 namespace Galvolor.Scada.App.ViewModel
 {
@@ -17,8 +20,29 @@ namespace Galvolor.Scada.App.ViewModel
         public string ApiUrl { get => _apiURl; set => SetProperty(ref _apiURl, value,nameof(ApiUrl)); }
         public string ApiStatus { get => _apiStatus; set => SetProperty(ref _apiStatus, value,nameof(ApiStatus)); }
 
+        /// <summary>
+        /// Web API 服务
+        /// </summary>
+        private HttpSelfHostServer _server;
+
+        /// <summary>
+        /// 读取接口地址并在该地址开启 Web API（特性路由）
+        /// </summary>
         public ApiManageViewModel()
         {
+            ApiUrl = new ApiUrlHelper().ReadApiUrl();
+            try
+            {
+                var config = new HttpSelfHostConfiguration(ApiUrl);
+                config.MapHttpAttributeRoutes();
+                _server = new HttpSelfHostServer(config);
+                _server.OpenAsync().Wait();
+                ApiStatus = "运行中";
+            }
+            catch (Exception ex)
+            {
+                ApiStatus = "启动失败：" + ex.Message;
+            }
         }
 
         public Int64 Api1SuccessTime { get => _api1SuccessTime; set => SetProperty(ref _api1SuccessTime, value, nameof(Api1SuccessTime)); }
