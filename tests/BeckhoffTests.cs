@@ -60,7 +60,7 @@ namespace Galvolor.Scada.App.Tests
         }
 
         [Fact]
-        public void SubscribedSymbolsReachTheirNodesWhileTheSubscriptionLives()
+        public async Task SubscribedSymbolsReachTheirNodesWhileTheSubscriptionLives()
         {
             using (var plc = Connect())
             using (var client = Connect())
@@ -79,7 +79,7 @@ namespace Galvolor.Scada.App.Tests
                 Assert.True(speed.IsCollectSuccess);
                 Assert.Null(polled.Value);
 
-                subscription.Wait();
+                await subscription;
                 plc.Write(speed, -1f);
                 Assert.Equal(written, speed.Value);
             }
