@@ -89,6 +89,34 @@ namespace Galvolor.Scada.App.Tests
         }
 
         [Fact]
+        public void FinsEquipmentFollowsADmWordAndComesBackAfterADrop()
+        {
+            var equipment = new Equipment { Name = "Omron", EquipType = EquipType.FinsTcp, IP = "127.0.0.1", Port = plc.Port, RefreshInterval = 50 };
+            equipment.Nodes.Add(Word("D500", DataType.UInt16));
+            equipment.Nodes[0].Name = "Level";
+            var app = TestSupport.StartEngine(equipment);
+            var writer = Connect();
+            try
+            {
+                Node level = app.GetNode("Omron", "Level");
+                writer.Write(level, (ushort)11);
+                Assert.True(TestSupport.WaitUntil(() => Equals(level.Value, (ushort)11) && level.IsCollectSuccess));
+
+                TestSupport.Stop(plc.Process);
+                Assert.True(TestSupport.WaitUntil(() => !app.GetEquipment("Omron").Connected && !level.IsCollectSuccess));
+                plc.Start();
+                writer.Connect();
+                writer.Write(level, (ushort)12);
+                Assert.True(TestSupport.WaitUntil(() => Equals(level.Value, (ushort)12) && app.GetEquipment("Omron").Connected));
+            }
+            finally
+            {
+                app.Dispose();
+                writer.Dispose();
+            }
+        }
+
+        [Fact]
         public void EndCodesUnknownAreasAndDroppedConnectionsRaise()
         {
             using (var client = Connect())
