@@ -49,7 +49,7 @@ namespace LibUA
 
         public StatusCode FindServers(out ApplicationDescription[] results, string[] localeIds)
         {
-            results = new[] { new ApplicationDescription("urn:" + target + ":" + port, null, new LocalizedText("Server"), ApplicationType.Server, null, null, null) };
+            results = new[] { new ApplicationDescription("urn:" + target + ":" + port, null, new LocalizedText("Server"), ApplicationType.Client, null, null, null) };
             return OpenSecureChannel(MessageSecurityMode.None, SecurityPolicy.None, null);
         }
 
@@ -59,7 +59,6 @@ namespace LibUA
             {
                 new EndpointDescription
                 {
-                    EndpointUrl = "opc.tcp://" + target + ":" + port,
                     UserIdentityTokens = new[] { new UserTokenPolicy("0", UserTokenType.Anonymous), new UserTokenPolicy("1", UserTokenType.UserName) }
                 }
             };

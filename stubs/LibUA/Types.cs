@@ -31,21 +31,16 @@ namespace LibUA.Core
 
     public enum ApplicationType
     {
-        Server = 0,
         Client = 1
     }
 
     public enum MonitoringMode
     {
-        Disabled = 0,
-        Sampling = 1,
         Reporting = 2
     }
 
     public enum TimestampsToReturn
     {
-        Source = 0,
-        Server = 1,
         Both = 2
     }
 
@@ -113,23 +108,14 @@ namespace LibUA.Core
     {
         public QualifiedName(ushort namespaceIndex, string name)
         {
-            NamespaceIndex = namespaceIndex;
-            Name = name;
         }
-
-        public ushort NamespaceIndex { get; }
-
-        public string Name { get; }
     }
 
     public class LocalizedText
     {
         public LocalizedText(string text)
         {
-            Text = text;
         }
-
-        public string Text { get; }
     }
 
     public class DataValue
@@ -138,14 +124,11 @@ namespace LibUA.Core
         {
             Value = value;
             StatusCode = (uint?)statusCode;
-            SourceTimestamp = sourceTimestamp;
         }
 
         public object Value { get; }
 
         public uint? StatusCode { get; }
-
-        public DateTime? SourceTimestamp { get; }
     }
 
     public class ReadValueId
@@ -153,12 +136,9 @@ namespace LibUA.Core
         public ReadValueId(NodeId nodeId, NodeAttribute attributeId, string indexRange, QualifiedName dataEncoding)
         {
             NodeId = nodeId;
-            AttributeId = attributeId;
         }
 
         public NodeId NodeId { get; }
-
-        public NodeAttribute AttributeId { get; }
     }
 
     public class WriteValue
@@ -166,13 +146,10 @@ namespace LibUA.Core
         public WriteValue(NodeId nodeId, NodeAttribute attributeId, string indexRange, DataValue value)
         {
             NodeId = nodeId;
-            AttributeId = attributeId;
             Value = value;
         }
 
         public NodeId NodeId { get; }
-
-        public NodeAttribute AttributeId { get; }
 
         public DataValue Value { get; }
     }
@@ -182,13 +159,7 @@ namespace LibUA.Core
         public ApplicationDescription(string applicationUri, string productUri, LocalizedText applicationName, ApplicationType type,
             string gatewayServerUri, string discoveryProfileUri, string[] discoveryUrls)
         {
-            ApplicationUri = applicationUri;
-            Type = type;
         }
-
-        public string ApplicationUri { get; }
-
-        public ApplicationType Type { get; }
     }
 
     public class UserTokenPolicy
@@ -206,8 +177,6 @@ namespace LibUA.Core
 
     public class EndpointDescription
     {
-        public string EndpointUrl { get; set; }
-
         public UserTokenPolicy[] UserIdentityTokens { get; set; }
     }
 
@@ -215,26 +184,17 @@ namespace LibUA.Core
     {
         public UserIdentityAnonymousToken(string policyId)
         {
-            PolicyId = policyId;
         }
-
-        public string PolicyId { get; }
     }
 
     public class UserIdentityUsernameToken
     {
         public UserIdentityUsernameToken(string policyId, string username, byte[] passwordHash, string algorithm)
         {
-            PolicyId = policyId;
             Username = username;
-            PasswordHash = passwordHash;
         }
 
-        public string PolicyId { get; }
-
         public string Username { get; }
-
-        public byte[] PasswordHash { get; }
     }
 
     public class MonitoringParameters
@@ -267,12 +227,6 @@ namespace LibUA.Core
     {
         public MonitoredItemCreateResult(StatusCode statusCode, uint monitoredItemId)
         {
-            StatusCode = statusCode;
-            MonitoredItemId = monitoredItemId;
         }
-
-        public StatusCode StatusCode { get; }
-
-        public uint MonitoredItemId { get; }
     }
 }

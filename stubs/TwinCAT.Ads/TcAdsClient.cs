@@ -11,14 +11,11 @@ namespace TwinCAT.Ads
 {
     public enum AdsState
     {
-        Invalid = 0,
-        Stop = 6,
         Run = 5
     }
 
     public enum AdsTransMode
     {
-        Cyclic = 3,
         OnChange = 4
     }
 
@@ -36,14 +33,11 @@ namespace TwinCAT.Ads
 
     public class AdsNotificationExEventArgs : EventArgs
     {
-        public AdsNotificationExEventArgs(int notificationHandle, object userData, object value)
+        public AdsNotificationExEventArgs(object userData, object value)
         {
-            NotificationHandle = notificationHandle;
             UserData = userData;
             Value = value;
         }
-
-        public int NotificationHandle { get; }
 
         public object UserData { get; }
 
@@ -144,9 +138,9 @@ namespace TwinCAT.Ads
             }
         }
 
-        private void Notify(int handle, object userData, object value)
+        private void Notify(object userData, object value)
         {
-            AdsNotificationEx?.Invoke(this, new AdsNotificationExEventArgs(handle, userData, value));
+            AdsNotificationEx?.Invoke(this, new AdsNotificationExEventArgs(userData, value));
         }
 
         private static string Truncate(string text, int length)
@@ -235,16 +229,16 @@ namespace TwinCAT.Ads
 
             public void Write(int handle, object value)
             {
-                List<KeyValuePair<int, Notification>> fired;
+                List<Notification> fired;
                 lock (this)
                 {
                     string symbol = Symbol(handle);
                     symbols[symbol] = value;
-                    fired = notifications.Where(n => n.Value.Symbol == symbol).ToList();
+                    fired = notifications.Values.Where(n => n.Symbol == symbol).ToList();
                 }
                 foreach (var notification in fired)
                 {
-                    notification.Value.Client.Notify(notification.Key, notification.Value.UserData, Convert(value, notification.Value.Type, null));
+                    notification.Client.Notify(notification.UserData, Convert(value, notification.Type, null));
                 }
             }
 
