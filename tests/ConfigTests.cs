@@ -86,6 +86,20 @@ namespace Galvolor.Scada.App.Tests
         }
 
         [Fact]
+        public void AnEditedNodeKeepsItsDataJob()
+        {
+            var config = ValidConfig();
+            config[0].Nodes[0].DataJob = typeof(RecordingJob).AssemblyQualifiedName;
+            var app = Application.Instance();
+            app.LoadConfig(WriteConfig(config));
+            // The constructor builds the WPF snackbar service, which Mono cannot load; Parse and ToNode do not use it.
+            var edit = (Galvolor.Scada.App.ViewModel.NodeViewModel)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Galvolor.Scada.App.ViewModel.NodeViewModel));
+            edit.Parse(app.GetNode("Tcp", "Speed"));
+            app.UpdateNode(edit.ToNode(edit));
+            Assert.Equal(typeof(RecordingJob).AssemblyQualifiedName, app.GetNode("Tcp", "Speed").DataJob);
+        }
+
+        [Fact]
         public void LoadConfigWithoutAFileThrows()
         {
             Assert.Throws<FileNotFoundException>(() => Application.Instance().LoadConfig(Path.Combine(Path.GetTempPath(), "no-such-config.xml")));

@@ -17,6 +17,8 @@ namespace Galvolor.Scada.App.Pages
         public NodeManagePage()
         {
             InitializeComponent();
+            // Tree items select themselves on a click and mark it handled, so handled clicks are taken too.
+            EquipmentTree.AddHandler(MouseDownEvent, new MouseButtonEventHandler(TreeView_MouseDown), true);
         }
 
         private void NodeManagePage_Loaded(object sender, RoutedEventArgs e)

@@ -129,6 +129,7 @@ namespace Galvolor.Scada.App.ViewModel
             CollectDataType = node.CollectDataType; //数据采集转换方式
             Description = node.Description;
             IsSaveLog = node.IsSaveLog;
+            DataJob = node.DataJob;
         }
 
         public Node ToNode(NodeViewModel node)
@@ -150,7 +151,8 @@ namespace Galvolor.Scada.App.ViewModel
                 StringLength = node.StringLength,
                 CollectDataType = node.CollectDataType,
                 Description = node.Description,
-                IsSaveLog = node.IsSaveLog
+                IsSaveLog = node.IsSaveLog,
+                DataJob = node.DataJob
             };
         }
 
