@@ -39,7 +39,7 @@ namespace Logging
         public static string all_name = "/waterLog";
         public static string look_name = "/waterLook";
         public static string _log_path = "/logs";
-        public static string _file_fileter_old = "*.log";
+        public static string _file_fileter_old = "*";
     }
     /// <summary>
     /// 日志
@@ -221,10 +221,10 @@ namespace Logging
                     }
                     else
                     {
-                        // After Dispose the loop keeps running while hasDisposed stays false,
-                        // repeatedly closing an already closed writer.
+                        // After Dispose, once the queue is drained, the writer is closed and the
+                        // loop ends.
                         CloseFile();
-
+                        hasDisposed = true;
                     }
 
                 }
@@ -251,9 +251,10 @@ namespace Logging
                     strtime = val._yyyy_MM_dd;
                     break;
                 case SecondOptions.PerWeek:
+                    // A weekly file is named by the Monday its week starts on, so every day of the
+                    // week writes to the same file.
+                    time = time.Date.AddDays(-(((int)time.DayOfWeek + 6) % 7));
                     validTime = new DateTime(time.Year, time.Month, time.Day);
-                    // A weekly period still names files by the current day, so it produces the
-                    // same daily file names as PerDay.
                     validTime = validTime.AddDays(7);
                     strtime = val._yyyy_MM_dd;
                     break;
@@ -316,6 +317,15 @@ namespace Logging
                 // Write failures go only to the console and the entry is dropped; the loop carries
                 // on with the next one.
                 Console.Out.Write(e);
+                // The file is released even so: Dispose closes it when the flush fails.
+                try
+                {
+                    writer?.Dispose();
+                }
+                catch (Exception)
+                {
+                }
+                writer = null;
             }
         }
 
@@ -349,7 +359,7 @@ namespace Logging
                     file = val.temp_name;
                 }
                 DirectoryInfo fileInfo = new DirectoryInfo(pathLog + file + val.create_dir_day);
-                // Only "*.log" files are matched, while SaveFile creates names without that
+                // Every file in the folder is matched, since SaveFile creates names without an
                 // extension.
                 foreach (var delFile in fileInfo.GetFiles(val._file_fileter_old))
                 {
@@ -441,9 +451,8 @@ namespace Logging
         /// <param name="message">信息</param>
         public void LogError(string message)
         {
-            // LogError stores entries at Warning level, so they land in the waterLook folder
-            // rather than temp.
-            Enqueue(new LogEntry(message, FirstOptions.Warning));
+            // Error entries land in the temp folder.
+            Enqueue(new LogEntry(message, FirstOptions.Error));
         }
 
         /// <summary>
@@ -469,9 +478,8 @@ namespace Logging
         /// </summary>
         public void Dispose()
         {
-            // Only clears isAlive; the save thread drains what remains and then keeps looping
-            // because hasDisposed is never set here. It is a background thread, so it does not
-            // keep the process alive.
+            // Only clears isAlive; the save thread drains what remains, closes the file and ends.
+            // It is a background thread, so it does not keep the process alive.
             isAlive = false;
         }
         private void OptimizeFileSave()
