@@ -69,6 +69,13 @@ namespace Galvolor.Scada.App.Tests
                 Assert.Equal("写入节点:B失败.原因:BadNodeIdUnknown", Assert.Throws<Exception>(() => client.Write(new Node { Name = "B", StringIdentifier = "Line1" }, 1)).Message);
                 Assert.Equal("连接无效：BadNodeIdUnknown", Assert.Throws<Exception>(() => client.ReadValue(new Node { StringIdentifier = "ns=2;s=Unknown" })).Message);
             }
+            using (var ua = new OpcUaClient("127.0.0.1", port))
+            {
+                Assert.True(ua.ConnectServer());
+                // A batch write is true only when every node takes its value.
+                Assert.True(ua.Write(new[] { "ns=2;s=A" }, new object[] { 1 }));
+                Assert.False(ua.Write(new[] { "ns=2;s=A", "Line1" }, new object[] { 1, 2 }));
+            }
         }
 
         [Fact]

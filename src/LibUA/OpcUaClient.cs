@@ -68,8 +68,7 @@ namespace LibUA
         /// </summary>
         public LibUA.Core.StatusCode Connect()
         {
-            ConnectServer();
-            return StatusCode.Good;
+            return ConnectServer() ? StatusCode.Good : StatusCode.BadNotConnected;
         }
         /// <summary>
         /// 连接服务器
@@ -230,7 +229,8 @@ namespace LibUA
             var ret = this.Write(nodes, out statusCodes);
             if (ret == StatusCode.Good)
             {
-                return true;
+                //每个节点都写入成功才返回true
+                return statusCodes == null || statusCodes.All(s => s == (uint)StatusCode.Good);
             }
             else
                 throw new System.Exception("写入无效：" + ret.ToString());
@@ -324,7 +324,7 @@ namespace LibUA
             var tmp = new Dictionary<MonitoredItemCreateRequest, Action<object>>();
             this.CreateSubscription(0, 1000, true, 0, out m_subscriptionId);
             uint[] ids;
-            this.SetPublishingMode(true, new uint[] { m_subscriptionId, 10 }, out ids);
+            this.SetPublishingMode(true, new uint[] { m_subscriptionId }, out ids);
             uint revisedPublish;
             this.ModifySubscription(m_subscriptionId, 0.0, 100, true, 0, out revisedPublish);
             foreach (var one in this.MonitoredItemCreateList)
@@ -354,7 +354,7 @@ namespace LibUA
             {
                 this.CreateSubscription(0, 1000, true, 0, out m_subscriptionId);
                 uint[] ids;
-                this.SetPublishingMode(true, new uint[] { m_subscriptionId, 10 }, out ids);
+                this.SetPublishingMode(true, new uint[] { m_subscriptionId }, out ids);
                 uint revisedPublish;
                 this.ModifySubscription(m_subscriptionId, 0.0, 100, true, 0, out revisedPublish);
             }
