@@ -19,7 +19,7 @@ namespace Galvolor.Scada.App.Tests
     {
         public readonly HttpClient Http = new HttpClient();
         public readonly ApiManageViewModel Counters;
-        public readonly string Ini = TestSupport.TempFile("api.ini", "[S]\nTemp=42\nArr=1,2,3\n");
+        public readonly string Ini = TestSupport.TempFile("api.ini", "[S]\nTemp=42\nArr=1,2,3\nBig=4000000000,1\n");
 
         public HostedApi()
         {
@@ -28,6 +28,9 @@ namespace Galvolor.Scada.App.Tests
             var ini = new Equipment { Name = "Ini", EquipType = EquipType.IniFile, IniFilePath = Ini, Section = "S" };
             ini.Nodes.Add(new Node { Name = "Temp", StringIdentifier = "Temp", DataType = DataType.Int32 });
             ini.Nodes.Add(new Node { Name = "Arr", StringIdentifier = "Arr", DataType = DataType.Int16, IsArrary = true, ArraryLength = 3 });
+            ini.Nodes.Add(new Node { Name = "Big", StringIdentifier = "Big", DataType = DataType.UInt32, IsArrary = true, ArraryLength = 2 });
+            ini.Nodes.Add(new Node { Name = "Flag", StringIdentifier = "Flag", DataType = DataType.Boolean });
+            ini.Nodes.Add(new Node { Name = "Flags", StringIdentifier = "Flags", DataType = DataType.Boolean, IsArrary = true, ArraryLength = 2 });
             var absent = new Equipment { Name = "Absent", EquipType = EquipType.ModbusTcp, IP = "127.0.0.1", Port = TestSupport.FreePort() };
             absent.Nodes.Add(new Node { Name = "R", NodeIdentifierType = NodeIdentifierType.Numeric, DataType = DataType.Int16 });
             TestSupport.StartEngine(ini, absent);
@@ -98,7 +101,7 @@ namespace Galvolor.Scada.App.Tests
         public void ReadReturnsTheValueAndFormatsArrays()
         {
             long success = api.Counters.Api2SuccessTime, fail = api.Counters.Api2FailTime;
-            File.WriteAllText(api.Ini, "[S]\nTemp=43\nArr=1,2,3\n");
+            File.WriteAllText(api.Ini, "[S]\nTemp=43\nArr=1,2,3\nBig=4000000000,1\n");
             var answer = api.Post("Read", new { equipName = "Ini", nodeName = "Temp" });
             Assert.Equal(0, (int)answer["code"]);
             Assert.Equal("43", (string)answer["Data"]["value"]);
@@ -107,11 +110,12 @@ namespace Galvolor.Scada.App.Tests
             // Elements are joined with the separator the code hides.
             Assert.Equal("1str000852str000853", (string)answer["Data"]["value"]);
             Assert.True((bool)answer["Data"]["isArrary"]);
+            Assert.Equal("4000000000str000851", (string)api.Post("Read", new { equipName = "Ini", nodeName = "Big" })["Data"]["value"]);
             AssertCode(1, "Read", new { equipName = "Ini" });
             AssertCode(5, "Read", new { equipName = "Nobody", nodeName = "Temp" });
             AssertCode(2, "Read", new { equipName = "Absent", nodeName = "R" });
             AssertCode(3, "Read", new { equipName = "Ini", nodeName = "Nothing" });
-            Assert.Equal(success + 2, api.Counters.Api2SuccessTime);
+            Assert.Equal(success + 3, api.Counters.Api2SuccessTime);
             Assert.Equal(fail + 4, api.Counters.Api2FailTime);
         }
 
@@ -124,11 +128,14 @@ namespace Galvolor.Scada.App.Tests
             Assert.StartsWith("str00118", (string)answer["message"]);
             Assert.Contains("Input string", (string)api.Post("Write", new { equipName = "Ini", nodeName = "Temp", value = "x" })["message"]);
             AssertCode(3, "Write", new { equipName = "Ini", nodeName = "Arr", value = "1,2" });
+            // Flags are parsed and stop at the same check.
+            AssertCode(500, "Write", new { equipName = "Ini", nodeName = "Flag", value = "true" });
+            AssertCode(500, "Write", new { equipName = "Ini", nodeName = "Flags", value = "true,false" });
             AssertCode(1, "Write", new { equipName = "Ini", nodeName = "Temp" });
             AssertCode(5, "Write", new { equipName = "Nobody", nodeName = "Temp", value = "1" });
             AssertCode(2, "Write", new { equipName = "Absent", nodeName = "R", value = "1" });
             Assert.Equal(success, api.Counters.Api3SuccessTime);
-            Assert.Equal(fail + 5, api.Counters.Api3FailTime);
+            Assert.Equal(fail + 8, api.Counters.Api3FailTime);
             Assert.DoesNotContain("Temp=44", File.ReadAllText(api.Ini));
         }
 

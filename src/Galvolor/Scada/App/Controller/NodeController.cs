@@ -289,6 +289,7 @@ namespace Galvolor.Scada.App.Controller
                     var value = nodeInfo.value.Split(new char[] { ',' }, StringSplitOptions.RemoveEmptyEntries);
                     if (value.Length != _node.ArraryLength)
                     {
+                        vo.Api3FailTime++;//统计失败次数
                         return new ResponseResult<string>() { code = 3, message = StringTable.GetString116() };
                     }
 
@@ -356,6 +357,12 @@ namespace Galvolor.Scada.App.Controller
                     {
                         vm.Write<string[]>(nodeInfo.equipName, nodeInfo.nodeName, value);
                     }
+
+                    else if (_node.DataType == DataType.Boolean)
+                    {
+                        bool[] value_boolean = Array.ConvertAll<string, bool>(value, e => bool.Parse(e));
+                        vm.Write<bool[]>(nodeInfo.equipName, nodeInfo.nodeName, value_boolean);
+                    }
                 }
                 /* no array 
                  */
@@ -416,6 +423,11 @@ namespace Galvolor.Scada.App.Controller
                     {
                         vm.Write<string>(nodeInfo.equipName, nodeInfo.nodeName, nodeInfo.value);
                     }
+                    else if (_node.DataType == DataType.Boolean)
+                    {
+                        bool value = bool.Parse(nodeInfo.value);
+                        vm.Write<bool>(nodeInfo.equipName, nodeInfo.nodeName, value);
+                    }
                 }
             }
             catch (Exception exp)
@@ -438,10 +450,15 @@ namespace Galvolor.Scada.App.Controller
         private string ArrayObjectToString(object value, DataType dataType)
         {
             string result = string.Empty;
-            if (dataType == DataType.Int32 || dataType == DataType.UInt32)
+            if (dataType == DataType.Int32)
             {
                 var array_int32 = (int[])value;
                 result = string.Join(StringTable.GetString85(), array_int32);
+            }
+            else if (dataType == DataType.UInt32)
+            {
+                var array_uint32 = (uint[])value;
+                result = string.Join(StringTable.GetString85(), array_uint32);
             }
             else if (dataType == DataType.Int16)
             {
