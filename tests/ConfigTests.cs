@@ -100,6 +100,20 @@ namespace Galvolor.Scada.App.Tests
         }
 
         [Fact]
+        public void SelectingANodeInTheTreeSelectsItsEquipment()
+        {
+            var app = Application.Instance();
+            app.LoadConfig(WriteConfig(ValidConfig()));
+            // Built as in AnEditedNodeKeepsItsDataJob: the selection does not use the snackbar service.
+            var tree = (Galvolor.Scada.App.ViewModel.NodeManageViewModel)System.Runtime.Serialization.FormatterServices.GetUninitializedObject(typeof(Galvolor.Scada.App.ViewModel.NodeManageViewModel));
+            typeof(Galvolor.Scada.App.ViewModel.NodeManageViewModel).GetField("application", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).SetValue(tree, app);
+            tree.SelectedNodeCommand.Execute(app.GetEquipment("Rtu"));
+            tree.SelectedNodeCommand.Execute(app.GetNode("Tcp", "Speed"));
+            Assert.Same(app.GetNode("Tcp", "Speed"), tree.CurrentNode);
+            Assert.Same(app.GetEquipment("Tcp"), tree.CurrentEquipment);
+        }
+
+        [Fact]
         public void LoadConfigWithoutAFileThrows()
         {
             Assert.Throws<FileNotFoundException>(() => Application.Instance().LoadConfig(Path.Combine(Path.GetTempPath(), "no-such-config.xml")));

@@ -114,14 +114,14 @@ namespace Galvolor.Scada.App.Converter
                             str = str + App.Resx.AppStrings.COMMA + num.ToString();
                         }
                     }
-                    // An empty array leaves the string empty and falls through to ToString of the
-                    // array itself.
-                    if (str.Length > 1) {
+                    // An empty array leaves the string empty and shows as the array markers alone.
+                    if (str.Length > 0) {
                         str = str.Substring(1);
                         // Example with a comma separator: int array 1, 2, 3 builds ",1,2,3",
                         // trimmed to "1,2,3", then wrapped in the array markers.
                         return App.Resx.AppStrings.ARRARY_TIP + str +App.Resx.AppStrings.ARRARY_END_TIP;
                     }
+                    return App.Resx.AppStrings.ARRARY_TIP + App.Resx.AppStrings.ARRARY_END_TIP;
                 }
                 catch (Exception) {
                     return App.Resx.AppStrings.BytesEmpty;

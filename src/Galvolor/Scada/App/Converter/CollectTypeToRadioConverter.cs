@@ -22,8 +22,8 @@ namespace Galvolor.Scada.App.Converter
         }
 
         /// <summary>
-        /// Unchecking any radio button yields Polling, so a button for another mode being unchecked
-        /// can overwrite the value with Polling.
+        /// A checked button writes its mode; a button being unchecked writes nothing, so it never
+        /// overwrites the mode another button just set.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
@@ -33,8 +33,8 @@ namespace Galvolor.Scada.App.Converter
             {
                 return v;
             }
-            // 默认返回值
-            return Galvolor.Scada.App.Base.CollectDataType.Polling;
+            // 取消选中时不改变绑定值
+            return Binding.DoNothing;
         }
     }
 }

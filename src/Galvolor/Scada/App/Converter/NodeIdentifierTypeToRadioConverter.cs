@@ -22,8 +22,8 @@ namespace Galvolor.Scada.App.Converter
         }
 
         /// <summary>
-        /// Unchecking returns String, so an unchecked non-String button may reset the bound value
-        /// to String.
+        /// A checked button writes its identifier type; a button being unchecked writes nothing,
+        /// so it never overwrites the type another button just set.
         /// </summary>
         public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
@@ -33,8 +33,8 @@ namespace Galvolor.Scada.App.Converter
             {
                 return v;
             }
-            // 默认返回值
-            return Galvolor.Scada.App.Base.NodeIdentifierType.String;
+            // 取消选中时不改变绑定值
+            return Binding.DoNothing;
         }
     }
 }

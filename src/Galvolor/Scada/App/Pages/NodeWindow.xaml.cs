@@ -76,9 +76,12 @@ namespace Galvolor.Scada.App.Pages
 
         private void NodeWin_Closing(object sender, System.ComponentModel.CancelEventArgs e)
         {
-            // Clearing the shared reference on close makes the next CreateNodeWindow call build a
-            // new window, since a closed window cannot be shown again.
-            nodeWindow = null;
+            // Clearing the shared reference when the shared window closes makes the next
+            // CreateNodeWindow call build a new window, since a closed window cannot be shown again.
+            if (nodeWindow == this)
+            {
+                nodeWindow = null;
+            }
         }
     }
 }

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
+using System.Linq;
 using System.Xml.Serialization;
 using Wpf.Ui;
 using Wpf.Ui.Controls;
@@ -187,6 +188,8 @@ namespace Galvolor.Scada.App.ViewModel
             {
                 CurrentNodeType = 2;
                 CurrentNode = (Node)e;
+                // 选中节点时同时选中其所属设备
+                CurrentEquipment = application.EquipList.FirstOrDefault(x => x.Nodes.Contains(CurrentNode));
             }
             else
             {
@@ -211,10 +214,10 @@ namespace Galvolor.Scada.App.ViewModel
             {
                 try
                 {
-                    // Overwrites the working config file before parsing it, so a file that fails
-                    // to load has already replaced the previous config.
+                    // The chosen file is loaded first and copied over the working config file only
+                    // once it has loaded, so a file that fails to load leaves the config as it was.
+                    application.LoadConfig(fileDialog.FileName);
                     File.Copy(fileDialog.FileName, Common.Constant.config, true);
-                    application.LoadConfig(null);
                     // Rebinds the tree because LoadConfig may have produced a different list
                     // instance.
                     TreeItems = application.EquipList;

@@ -216,9 +216,9 @@ namespace Galvolor.Scada.App.ViewModel
             }
             if (DataType == DataType.String)
             {
-                // A string point needs a positive length except on OPC UA devices; this reads
-                // euipment, so a device must be known here.
-                if (StringLength <= 0 && euipment.EquipType != EquipType.OpcUa)
+                // A string point needs a positive length except on OPC UA devices; a point whose
+                // device is not known needs it too.
+                if (StringLength <= 0 && euipment?.EquipType != EquipType.OpcUa)
                 {
                     snackbarService.Show("String类监控长度必须大于 0", "保存", Wpf.Ui.Controls.ControlAppearance.Danger, new Wpf.Ui.Controls.SymbolIcon(Wpf.Ui.Controls.SymbolRegular.ErrorCircle20), TimeSpan.FromSeconds(5));
                     return;
