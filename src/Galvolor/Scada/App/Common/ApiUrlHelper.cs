@@ -56,16 +56,18 @@ namespace Galvolor.Scada.App.Common
         /// 写入Api接口地址 （数据库 -> ini/xml)
         /// </summary>
         /// <param name="url"></param>
-        public void WriteApiUrl(string url)
+        /// <returns>是否已写入文件</returns>
+        public bool WriteApiUrl(string url)
         {
             try
             {
                 this.iniData[StringTable.GetString120()][StringTable.GetString121()] = url;
                 iniParser.WriteFile(configFilePath, iniData);
+                return true;
             }
             catch (Exception)
             {
-
+                return false;
             }
         }
 
@@ -90,16 +92,18 @@ namespace Galvolor.Scada.App.Common
         /// </summary>
         /// <param name="key"></param>
         /// <param name="value"></param>
-        public void WriteIni(string key, long value)
+        /// <returns>是否已写入文件</returns>
+        public bool WriteIni(string key, long value)
         {
             try
             {
                 this.iniData[StringTable.GetString120()][key] = value.ToString();
                 iniParser.WriteFile(configFilePath, iniData);
+                return true;
             }
             catch (Exception)
             {
-
+                return false;
             }
         }
     }
