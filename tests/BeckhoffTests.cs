@@ -1,7 +1,9 @@
 using Galvolor.Scada.App.Base;
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -56,6 +58,30 @@ namespace Galvolor.Scada.App.Tests
                 var fresh = Symbol("Fresh", DataType.Float, 2);
                 client.ReadValue(fresh);
                 Assert.Equal(new float[2], fresh.Value);
+            }
+        }
+
+        /// <summary>
+        /// The variable handles open on the client's PLC (the stand-in's own table).
+        /// </summary>
+        private static int OpenHandles(BeckhoffCommunicationClient client)
+        {
+            object ads = typeof(BeckhoffCommunicationClient).GetField("_tcAds", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(client);
+            object plc = ads.GetType().GetField("plc", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(ads);
+            return ((IDictionary)plc.GetType().GetField("handles", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(plc)).Count;
+        }
+
+        [Fact]
+        public void AFailedReadReleasesItsHandle()
+        {
+            using (var client = Connect())
+            {
+                var word = Symbol("Word", DataType.String);
+                client.Write(word, "abc");
+                int open = OpenHandles(client);
+                word.DataType = DataType.Int32;
+                Assert.Throws<FormatException>(() => client.ReadValue(word));
+                Assert.Equal(open, OpenHandles(client));
             }
         }
 

@@ -5,6 +5,11 @@ using System.Collections.ObjectModel;
 using System.ComponentModel;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Galvolor.Scada.App.Tests
@@ -91,6 +96,42 @@ namespace Galvolor.Scada.App.Tests
         }
 
         [Fact]
+        public void TheReconnectLoopOutlivesEquipmentAddedDuringAPass()
+        {
+            // A FINS port that takes connections and never answers keeps each reconnect pass busy for a second.
+            var silent = new TcpListener(IPAddress.Loopback, 0);
+            silent.Start();
+            var app = (Application)Activator.CreateInstance(typeof(Application), true);
+            app.EquipList.Add(new Equipment { Name = "Silent", EquipType = EquipType.FinsTcp, IP = "127.0.0.1", Port = ((IPEndPoint)silent.LocalEndpoint).Port });
+            string ini = TestSupport.TempFile("added.ini");
+            try
+            {
+                app.Connect();
+                var loop = (Task)typeof(Application).GetField("_task", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(app);
+                for (int i = 0; i < 150 && !loop.IsCompleted; i++)
+                {
+                    app.AddEquipment(new Equipment { Name = "Added" + i, EquipType = EquipType.IniFile, IniFilePath = ini, Section = "S" });
+                    Thread.Sleep(20);
+                }
+                Assert.False(loop.IsCompleted, loop.Exception?.ToString());
+            }
+            finally
+            {
+                app.Dispose();
+                silent.Stop();
+            }
+        }
+
+        [Fact]
+        public void DisposeReleasesEquipmentThatNeverConnected()
+        {
+            var app = Application.Instance();
+            app.LoadConfig(ConfigTests.WriteConfig(new Equipment { Name = "Idle", EquipType = EquipType.ModbusTcp, IP = "127.0.0.1", Port = 502 }));
+            app.Dispose();
+            Assert.Null(app.EquipList);
+        }
+
+        [Fact]
         public void WriteAndReadDataRefuseWhatTheyCannotReach()
         {
             var app = Application.Instance();
@@ -124,6 +165,17 @@ namespace Galvolor.Scada.App.Tests
                 node.Value = 2;
                 Assert.Equal(silent ? 1 : 2, raised);
             }
+        }
+
+        [Fact]
+        public void ALoggedValueCanBeClearedAndSetAgain()
+        {
+            var node = new Node { Name = "Cleared", IsSaveLog = true };
+            node.Value = 1;
+            node.Value = null;
+            Assert.Null(node.Value);
+            node.Value = 2;
+            Assert.Equal(2, node.Value);
         }
 
         [Fact]

@@ -1,7 +1,6 @@
 using Galvolor.Scada.App.Base;
 using System;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 namespace Galvolor.Scada.App.Tests
@@ -54,14 +53,19 @@ namespace Galvolor.Scada.App.Tests
             client.ReadValue(shorts);
             Assert.Equal(new short[] { 4, 5, 0 }, shorts.Value);
             shorts.ArraryLength = 1;
-            Assert.Throws<IndexOutOfRangeException>(() => client.ReadValue(shorts));
+            client.ReadValue(shorts);
+            Assert.Equal(new short[] { 4 }, shorts.Value);
 
-            // A missing key reads as an empty string, which a number cannot parse.
+            // A missing key reads as an empty string, or as the default value of a number or flag.
             var missing = new Node { Name = "Missing", DataType = DataType.String };
             client.ReadValue(missing);
             Assert.Equal("", missing.Value);
             missing.DataType = DataType.Double;
-            Assert.IsType<FormatException>(Assert.Throws<TargetInvocationException>(() => client.ReadValue(missing)).InnerException);
+            client.ReadValue(missing);
+            Assert.Equal(0.0, missing.Value);
+            var flags = new Node { Name = "Missing", DataType = DataType.Boolean, IsArrary = true, ArraryLength = 2 };
+            client.ReadValue(flags);
+            Assert.Equal(new bool[2], flags.Value);
         }
 
         [Fact]
@@ -78,6 +82,11 @@ namespace Galvolor.Scada.App.Tests
             client.Write(node, 77u);
             other.ReadValue(node);
             Assert.Equal(77u, node.Value);
+            // Each string of an array fills its own slot of StringLength bytes, whatever its characters take.
+            var texts = new Node { NumericIdentifier = 3000, DataType = DataType.String, StringLength = 6, IsArrary = true, ArraryLength = 2 };
+            client.Write(texts, new[] { "中文", "ab" });
+            other.ReadValue(texts);
+            Assert.Equal(new[] { "中文", "ab" }, (string[])texts.Value, StringComparer.Ordinal);
             Assert.Throws<NotSupportedException>(() => client.ReceiveNotifications(null));
             other.Dispose();
             client.Dispose();

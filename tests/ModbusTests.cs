@@ -111,6 +111,13 @@ namespace Galvolor.Scada.App.Tests
                 client.Write(coils, flags);
                 client.ReadValue(coils);
                 Assert.Equal(flags, coils.Value);
+                // The slave's discrete inputs share its coils.
+                var inputs = new Node { ModbusRegisterType = ModbusRegisterType.DiscreteInput, NumericIdentifier = 5, DataType = DataType.Boolean, IsArrary = true, ArraryLength = 10 };
+                client.ReadValue(inputs);
+                Assert.Equal(flags, inputs.Value);
+                inputs.IsArrary = false;
+                client.ReadValue(inputs);
+                Assert.Equal(true, inputs.Value);
                 var coil = new Node { ModbusRegisterType = ModbusRegisterType.Coil, NumericIdentifier = 6, DataType = DataType.Boolean };
                 client.Write(coil, true);
                 client.ReadValue(coil);

@@ -1,7 +1,7 @@
 // Replacement for the EasyModbus library, which no package registry here serves. Written from what
 // ModbusCommunicationClient calls, not from the library's source: a Modbus client over TCP (MBAP
 // header), UDP (one MBAP frame per datagram) and a serial port (RTU with CRC-16), function codes
-// 1, 3, 4, 5, 6, 15 and 16, and the register conversions. A Modbus exception reply throws; a broken
+// 1, 2, 3, 4, 5, 6, 15 and 16, and the register conversions. A Modbus exception reply throws; a broken
 // or silent connection closes the client, so Connected turns false until Connect is called again.
 using System;
 using System.IO;
@@ -109,7 +109,20 @@ namespace EasyModbus
 
         public bool[] ReadCoils(int startingAddress, int quantity)
         {
-            byte[] data = Request(1, Words(startingAddress, quantity));
+            return ReadBits(1, startingAddress, quantity);
+        }
+
+        public bool[] ReadDiscreteInputs(int startingAddress, int quantity)
+        {
+            return ReadBits(2, startingAddress, quantity);
+        }
+
+        /// <summary>
+        /// 读线圈（功能码1）或离散输入（功能码2）
+        /// </summary>
+        private bool[] ReadBits(byte functionCode, int startingAddress, int quantity)
+        {
+            byte[] data = Request(functionCode, Words(startingAddress, quantity));
             bool[] values = new bool[quantity];
             for (int i = 0; i < quantity; i++)
             {

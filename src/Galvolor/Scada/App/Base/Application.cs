@@ -404,7 +404,7 @@ namespace Galvolor.Scada.App.Base
                 // goes through CheckConfig.
                 if (equips != null && equips.Count > 0)
                 {
-                    list = new ObservableCollection<Equipment>();
+                    EquipList = new ObservableCollection<Equipment>();
                     foreach (Equipment equip in equips)
                     {
                         list.Add(equip);
@@ -893,8 +893,9 @@ namespace Galvolor.Scada.App.Base
                 {
                     foreach (var node in equipment.Nodes)
                     {
-                        // Each call to Collect adds the handler again without removing it first.
-                        // Calling Collect twice raises NodeValueChanged twice per change.
+                        // The handler is removed before it is added, so calling Collect again does
+                        // not raise NodeValueChanged twice per change.
+                        node.PropertyChanged -= NodeValueChanged;
                         node.PropertyChanged += NodeValueChanged;
                     }
                 }
@@ -937,16 +938,17 @@ namespace Galvolor.Scada.App.Base
         {
             if (list != null)
             {
+                // The reconnect loop stops at the end of its current pass.
+                pollCancellation.Cancel();
                 foreach (var equipment in list)
                 {
-                    // Assumes every equipment went through Collect. Otherwise cancellationSource
-                    // or CommunicationClient is null and this throws partway through the list.
-                    equipment.cancellationSource.Cancel();
+                    // Equipment that never went through Collect, or whose client was dropped, may
+                    // have no token source or client; the rest are still released.
+                    equipment.cancellationSource?.Cancel();
                     equipment.cancellationSource = null;
-                    equipment.CommunicationClient.Dispose();
+                    equipment.CommunicationClient?.Dispose();
                 }
-                // After this, list is null. Any later call that enumerates list, including a
-                // running Retrieve pass, throws.
+                // After this, list is null. Any later call that enumerates list throws.
                 list = null;
             }          
         }
@@ -961,10 +963,10 @@ namespace Galvolor.Scada.App.Base
             // does not stop the pass for the others.
             while (!pollCancellation.Token.IsCancellationRequested)
             {              
-                // Enumerates list directly. Adding or removing equipment from another thread
-                // during a pass makes the enumerator throw. Dispose also sets list to null, so
-                // this loop depends on the loop being cancelled before that happens.
-                foreach (Equipment equipment in list)
+                // Enumerates a copy of list, so equipment added or removed from another thread
+                // during a pass is taken up on the next pass. Dispose cancels the loop before it
+                // sets list to null.
+                foreach (Equipment equipment in list.ToList())
                 {                    
                     try
                     {                       

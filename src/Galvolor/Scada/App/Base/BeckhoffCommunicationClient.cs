@@ -66,6 +66,8 @@ namespace Galvolor.Scada.App.Base
             string varible = "";
                 varible = ScadaSystem.PlcProgramName + node.StringIdentifier;
             var hVar = _tcAds.CreateVariableHandle(varible);
+            try
+            {
             if (!(node.IsArrary))
             {
                 if (node.DataType == DataType.String)
@@ -102,9 +104,12 @@ namespace Galvolor.Scada.App.Base
                     node.Value = _tcAds.ReadAny(hVar, targetType, new int[] { node.ArraryLength });
                 }
             }
-            // The handle is released only when the read succeeds. If ReadAny throws, this line is
-            // skipped.
-            _tcAds.DeleteVariableHandle(hVar);
+            }
+            finally
+            {
+                // The handle is released whether or not the read succeeds.
+                _tcAds.DeleteVariableHandle(hVar);
+            }
         }
 
         public void ReceiveNotifications(List<Node> nodes)
@@ -113,6 +118,9 @@ namespace Galvolor.Scada.App.Base
             // The dictionary is replaced on every call, so only handles added in this call are
             // deleted below.
             notificationHandles = new Dictionary<string, int>();
+            // The list is in place before the first registration, so a notification that arrives
+            // right away finds its node.
+            _nodes = nodes;
             try
             {
                 foreach (var node in nodes)
@@ -127,7 +135,6 @@ namespace Galvolor.Scada.App.Base
                         notificationHandles.Add(node.Name, notificationHandle);
                     }
                 }
-                _nodes = nodes;
                // Subscriptions stay live only during this one-second wait. The finally block then
                // deletes every handle and detaches the handler, even if registering a later node
                // threw.
@@ -161,6 +168,8 @@ namespace Galvolor.Scada.App.Base
             string varible = "";
                 varible = ScadaSystem.PlcProgramName + node.StringIdentifier;
             var hVar = _tcAds.CreateVariableHandle(varible);
+            try
+            {
             //写入字符串类型
             if (node.DataType == DataType.String)
             {
@@ -172,7 +181,11 @@ namespace Galvolor.Scada.App.Base
             }
             else
             _tcAds.WriteAny(hVar, value);
-            _tcAds.DeleteVariableHandle(hVar);
+            }
+            finally
+            {
+                _tcAds.DeleteVariableHandle(hVar);
+            }
         } 
         public void Dispose()
         {

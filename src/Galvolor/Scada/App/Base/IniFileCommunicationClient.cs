@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -64,7 +66,8 @@ namespace Galvolor.Scada.App.Base
         private void Init(string path)
         {
             var dir = Path.GetDirectoryName(path);
-            if (!Directory.Exists(dir))
+            // A bare file name has no folder part and lives in the working folder.
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             {
                 Directory.CreateDirectory(dir);
             }
@@ -106,8 +109,9 @@ namespace Galvolor.Scada.App.Base
             // Both the buffer and the size passed to the call are 8192 characters, so a longer
             // stored value comes back cut short rather than failing; keep the two numbers equal.
             StringBuilder temp = new StringBuilder(8192);
-            // A key missing from the section yields the empty default, so a scalar numeric tag
-            // then fails in Parse and an array tag gets a single empty element.
+            // A key missing from the section yields the empty default, so a numeric or boolean tag
+            // then reads as its type's default value and a string array tag gets a single empty
+            // element.
             GetPrivateProfileString(_section, node.Name, "", temp, 8192, _filePath);
             string value = temp.ToString();
             // ReSharper disable once InconsistentNaming
@@ -128,13 +132,19 @@ namespace Galvolor.Scada.App.Base
                 // Parse(string), or GetType returns null here.
                 m = Type.GetType("System."+typeName).GetMethod("Parse", new[] { typeof(string) });
                 // Parse runs with the current culture, so a value written as "1.5" can fail or
-                // misread on a machine that uses a comma as decimal separator.
-                node.Value = m.Invoke(null, new object[] { value });
+                // misread on a machine that uses a comma as decimal separator. An empty value
+                // gives the type's default, for example 0 or false.
+                node.Value = value.Length == 0 ? Activator.CreateInstance(m.DeclaringType) : m.Invoke(null, new object[] { value });
                 return;
             }
 
             //数组类型处理
             string[] values = value?.Split(',');
+            if (node.DataType != DataType.String)
+            {
+                // 数值和布尔数组按节点的长度取值：未写入的键得到默认值，多出的项不读
+                values = value.Length == 0 ? new string[0] : values.Take(node.ArraryLength).ToArray();
+            }
             if (node.DataType == DataType.String)
             {
                 // String arrays take their length from the file, not from ArraryLength, so their
@@ -143,9 +153,9 @@ namespace Galvolor.Scada.App.Base
             }
             else if (node.DataType == DataType.Int16)
             {
-                // The target array is sized by ArraryLength while the loop runs over the file's
-                // items: fewer items leave trailing zeros, more items throw
-                // IndexOutOfRangeException.
+                // The target array is sized by ArraryLength and the loop runs over the file's
+                // items: fewer items leave trailing zeros, and items past ArraryLength were
+                // dropped above.
                 short[] data = new short[node.ArraryLength];
                 for (int i = 0; i < values.Length; i++)
                 {
@@ -176,9 +186,9 @@ namespace Galvolor.Scada.App.Base
                 double[] data = new double[node.ArraryLength];
                 for (int i = 0; i < values.Length; i++)
                 {
-                    // Double and float elements parse with the current culture, and the list
-                    // separator is also a comma, so decimal commas would split one value into two.
-                    data[i] = Double.Parse(values[i]);
+                    // Double and float elements are written and parsed with the invariant culture,
+                    // so a decimal comma never splits one value into two.
+                    data[i] = Double.Parse(values[i], CultureInfo.InvariantCulture);
                 }
                 node.Value = data;
             }
@@ -233,7 +243,7 @@ namespace Galvolor.Scada.App.Base
                 float[] data = new float[node.ArraryLength];
                 for (int i = 0; i < values.Length; i++)
                 {
-                    data[i] = float.Parse(values[i]);
+                    data[i] = float.Parse(values[i], CultureInfo.InvariantCulture);
                 }
                 node.Value = data;
             }
@@ -369,7 +379,7 @@ namespace Galvolor.Scada.App.Base
             {
                 foreach (var s in (double[])(object)value)
                 {
-                    newValue += $"{s.ToString()},";
+                    newValue += $"{s.ToString(CultureInfo.InvariantCulture)},";
                 }
                 newValue = newValue.Substring(0, newValue.Length - 1);
             }
@@ -377,7 +387,7 @@ namespace Galvolor.Scada.App.Base
             {
                 foreach (var s in (float[])(object)value)
                 {
-                    newValue += $"{s.ToString()},";
+                    newValue += $"{s.ToString(CultureInfo.InvariantCulture)},";
                 }
                 newValue = newValue.Substring(0, newValue.Length - 1);
             }

@@ -105,6 +105,21 @@ namespace Galvolor.Scada.App.Base
                     }
                 }
             }
+            else if(node.ModbusRegisterType == ModbusRegisterType.DiscreteInput)
+            {
+                // 离散输入与线圈一样按位读取
+                if (node.DataType == DataType.Boolean)
+                {
+                    if (!node.IsArrary)
+                    {
+                        node.Value = this.modbusClient.ReadDiscreteInputs(node.NumericIdentifier, 1)[0];
+                    }
+                    else
+                    {
+                        node.Value = this.modbusClient.ReadDiscreteInputs(node.NumericIdentifier, node.ArraryLength);
+                    }
+                }
+            }
             else if(node.ModbusRegisterType == ModbusRegisterType.HoldingRegister || node.ModbusRegisterType == ModbusRegisterType.InputRegister)
             {
                 if(node.DataType == DataType.Boolean)

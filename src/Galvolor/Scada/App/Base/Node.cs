@@ -399,9 +399,9 @@ namespace Galvolor.Scada.App.Base
                 }
                 else
                 {
-                    // Scalar values are logged with ToString; this branch runs only for non-null
-                    // values reaching it from the Value setter.
-                    logger.Write(Name + ":" + value.ToString(), LogLevel.Information);
+                    // Scalar values are logged with ToString; a value cleared to null is logged
+                    // with nothing after the colon.
+                    logger.Write(Name + ":" + value?.ToString(), LogLevel.Information);
                 }
             }
         }

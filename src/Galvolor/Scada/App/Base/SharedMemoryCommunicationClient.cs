@@ -27,11 +27,11 @@ namespace Galvolor.Scada.App.Base
         /// </summary>
         MemoryMappedViewAccessor memoryMappedViewAccessor;
         /// <summary>
-        /// Throws NullReferenceException if Connect has not run yet.
+        /// False until Connect has run.
         /// </summary>
         public bool Connected
         {
-            get { return memoryMappedViewAccessor.CanRead; }
+            get { return memoryMappedViewAccessor != null && memoryMappedViewAccessor.CanRead; }
         }
         /// <summary>
         /// 初始化
@@ -264,22 +264,21 @@ namespace Galvolor.Scada.App.Base
                         // raising an error.
                         if (value is String[])
                         {
-                            string stringValue = string.Empty;
+                            var slots = new List<byte>();
                             var stringValue_ = value as string[];
                             if (stringValue_ != null && stringValue_.Length > 0)
                             {
                                 foreach (var item in stringValue_)
                                 {
-                                    var itemValue = item;
-                                    // Each item is padded with NULs or truncated to StringLength
-                                    // characters, counted in characters rather than encoded bytes.
-                                    itemValue = itemValue.PadRight(node.StringLength, '\0');
-                                    itemValue = itemValue.Length > node.StringLength ? itemValue.Substring(0, node.StringLength) : itemValue;
-                                    stringValue += itemValue;
+                                    // Each item is encoded on its own, then padded with NULs or
+                                    // truncated to StringLength bytes, its slot.
+                                    var itemValue = Encoding.Default.GetBytes(item);
+                                    Array.Resize(ref itemValue, node.StringLength);
+                                    slots.AddRange(itemValue);
                                 }
                             }
 
-                            var bytesValue = Encoding.Default.GetBytes(stringValue);
+                            var bytesValue = slots.ToArray();
                             // Resizing to StringLength*ArraryLength zero-fills missing bytes and
                             // drops extra ones, so the write never goes past the node's region.
                             // For example 2 slots of 8 bytes always write 16 bytes.
