@@ -123,6 +123,33 @@ namespace Galvolor.Scada.App.Tests
         }
 
         [Fact]
+        public void AnEquipmentEditedWhileRunningIsPolledAgain()
+        {
+            string ini = TestSupport.TempFile("edited.ini", "[S]\nFirst=1\nSecond=1\n");
+            var equipment = new Equipment { Name = "Edited", EquipType = EquipType.IniFile, IniFilePath = ini, Section = "S", RefreshInterval = 50 };
+            equipment.Nodes.Add(new Node { Name = "First", DataType = DataType.Int32 });
+            equipment.Nodes.Add(new Node { Name = "Second", DataType = DataType.Int32 });
+            var app = (Application)Activator.CreateInstance(typeof(Application), true);
+            app.EquipList.Add(equipment);
+            try
+            {
+                app.Connect();
+                app.Collect();
+                Node second = app.GetNode("Edited", "Second");
+                Assert.True(TestSupport.WaitUntil(() => Equals(second.Value, 1)));
+                // The equipment window saves an edited copy, which drops the client.
+                Assert.True(app.UpdateEquipment(new Equipment { Id = equipment.Id, Name = "Edited", EquipType = EquipType.IniFile, IniFilePath = ini, Section = "S", RefreshInterval = 50 }));
+                Thread.Sleep(200);
+                File.WriteAllText(ini, "[S]\nFirst=1\nSecond=2\n");
+                Assert.True(TestSupport.WaitUntil(() => Equals(second.Value, 2)));
+            }
+            finally
+            {
+                app.Dispose();
+            }
+        }
+
+        [Fact]
         public void DisposeReleasesEquipmentThatNeverConnected()
         {
             var app = Application.Instance();

@@ -351,8 +351,11 @@ namespace Galvolor.Scada.App.Base
                 }
 
                 // The client state is re-read on every pass. When it changes, the Connected setter
-                // writes a log entry and, on a drop, clears every node's success flag.
-                Connected = CommunicationClient.Connected;
+                // writes a log entry and, on a drop, clears every node's success flag. A client
+                // dropped by UpdateEquipment counts as not connected until the reconnect loop has
+                // built a new one.
+                var client = CommunicationClient;
+                Connected = client != null && client.Connected;
                 if (Connected)
                 {
                     if (Nodes != null)
@@ -429,7 +432,7 @@ namespace Galvolor.Scada.App.Base
                         // When the device is offline the loop tries to reconnect once per
                         // interval. A failed attempt leaves Connected false and retries on the
                         // next pass.
-                        CommunicationClient.Connect();
+                        CommunicationClient?.Connect();
                     }
                     catch
                     {
